@@ -63,7 +63,7 @@ public partial class App : Application
         var state = LicenseService.Check();
         AppPaths.Log("License state: " + state.Summary);
         if (state.Status is LicenseService.Status.TrialExpired
-                        or LicenseService.Status.Expired)
+                        or LicenseService.Status.LicenseExpired)
             new LicenseWindow(state, false).ShowDialog();
 
         var window = new MainWindow();

@@ -389,8 +389,8 @@ public static class BtwObjectParser
                     {
                         X = p.X, Y = p.Y, Width = p.W, Height = p.H, Rotation = ang,
                         FontFamily = r.Face, FontSizePt = r.Pt, Bold = r.Bold, Italic = r.Italic, Underline = r.Underline,
-                        Align = r.Ref % 3 switch { 1 => TextAlign.Center, 2 => TextAlign.Right, _ => TextAlign.Left },
-                        VerticalAlign = r.Ref / 3 switch { 1 => VAlign.Middle, 2 => VAlign.Bottom, _ => VAlign.Top },
+                        Align = (r.Ref % 3) switch { 1 => TextAlign.Center, 2 => TextAlign.Right, _ => TextAlign.Left },
+                        VerticalAlign = (r.Ref / 3) switch { 1 => VAlign.Middle, 2 => VAlign.Bottom, _ => VAlign.Top },
                         WordWrap = false,
                     };
                     if (r.Field is not null)

@@ -64,10 +64,9 @@ public static class LabelRenderer
 
             case ImageObject img:
             {
-                // A non-Line data path resolves to an image FILE; otherwise the embedded image.
+                // A data path resolves to an image FILE; otherwise the embedded image.
                 byte[]? data = null;
-                // A Line-kind path is treated as not naming a file, so the embedded image is used.
-                if (img.PathData != null && img.PathData.Kind != DataKind.Line)
+                if (img.PathData != null)
                 {
                     string p = DataResolver.Resolve(img.PathData, ctx);
                     if (File.Exists(p)) data = ImageHelper.ToPng(File.ReadAllBytes(p));

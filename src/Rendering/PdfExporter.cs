@@ -175,15 +175,15 @@ public static class PdfExporter
 
     public static RecordContext PlaceholderContext(LabelDocument doc)
     {
-        // placeholders: field names bracketed, prompts by their name or bracketed literal
+        // placeholders: field names bracketed, prompts by their default or bracketed name
         return new RecordContext
         {
             Index = 0,
             Fields = doc.Data.KnownFields.ToDictionary(f => f, f => "[" + f + "]",
                          StringComparer.OrdinalIgnoreCase),
             Prompts = BarcodeLabelMaker.Services.DataResolver.CollectPrompts(doc)
-                         .ToDictionary(p => p.literal, p =>
-                             p.name.Length > 0 ? p.name : "[" + p.literal + "]"),
+                         .ToDictionary(p => p.Name, p =>
+                             p.Default.Length > 0 ? p.Default : "[" + p.Name + "]"),
             SerialBase = BarcodeLabelMaker.Services.Config.Current.SerialCounter - 1,
         };
     }

@@ -608,7 +608,7 @@ public class MainWindow : Window
         if (doc.Objects.Count == 0 && doc.BackgroundImageBase64 == null)
         { MessageBox.Show(this, "The label is empty.", "Export"); return; }
         if (!EnsureCanExport()) return;
-        bool hasData = doc.Data.Kind != BindingKind.Fixed;
+        bool hasData = doc.Data.Kind != DataSourceKind.None;
         var dlg = new ExportWindow(doc, hasData, Config.Current.SerialCounter) { Owner = this };
         if (dlg.ShowDialog() != true) return;
 
@@ -667,14 +667,14 @@ public class MainWindow : Window
         {
             _dbPassword = dlg.Password;
             if (System.Text.Json.JsonSerializer.Serialize(ds) != before) MarkDirty();
-            // A preview table from the dialog is used as the loaded data only while a non-fixed
-            // source is set. Switching to fixed drops any loaded rows.
-            if (dlg.PreviewTable != null && ds.Kind != BindingKind.Fixed)
+            // A preview table from the dialog is used as the loaded data only while a data source
+            // is set. Switching to none drops any loaded rows.
+            if (dlg.PreviewTable != null && ds.Kind != DataSourceKind.None)
             {
                 _dataRows = dlg.PreviewTable;
                 _previewRow = 0;
             }
-            if (ds.Kind == BindingKind.Fixed) _dataRows = null;
+            if (ds.Kind == DataSourceKind.None) _dataRows = null;
             UpdatePreviewContext();
             // The property panel is re-targeted so field name lists reflect the new columns.
             if (_canvas.Selection.Count == 1) _props.SetTarget(_canvas.Selection[0]);
@@ -684,7 +684,7 @@ public class MainWindow : Window
     private void LoadData(bool interactive)
     {
         var ds = _canvas.Document.Data;
-        if (ds.Kind == BindingKind.Fixed)
+        if (ds.Kind == DataSourceKind.None)
         {
             if (interactive) MessageBox.Show(this, "No data source configured. Use Data > Data Source.", "Data");
             return;
@@ -746,10 +746,10 @@ public class MainWindow : Window
         else
         {
             foreach (var f in doc.Data.KnownFields) fields[f] = "[" + f + "]";
-            _dataStatus.Text = doc.Data.Kind == BindingKind.Fixed ? "No data source" : "Data source set, not loaded (F8)";
+            _dataStatus.Text = doc.Data.Kind == DataSourceKind.None ? "No data source" : "Data source set, not loaded (F8)";
         }
         var prompts = DataResolver.CollectPrompts(doc)
-            .ToDictionary(p => p.Name, p => p.Value.Length > 0 ? p.Value : "[" + p.Name + "]");
+            .ToDictionary(p => p.Name, p => p.Default.Length > 0 ? p.Default : "[" + p.Name + "]");
         _canvas.Preview = new RecordContext
         {
             Index = _previewRow,
