@@ -126,15 +126,11 @@ public class DataSourceWindow : Window
     /// </summary>
     private DataSourceSettings? Current()
     {
-        // Parsed like NumEditor: invariant culture first, then the current culture.
-        if (!double.TryParse(_maxRows.Text, NumberStyles.Float, CultureInfo.InvariantCulture, out var max)
-            && !double.TryParse(_maxRows.Text, out max))
+        if (!PropertyPanel.ParseNumber(_maxRows, _ => true, out var max))
         {
-            _maxRows.Background = Brushes.MistyRose;
             Say("Max rows must be a number.", true);
             return null;
         }
-        _maxRows.Background = Brushes.White;
         return new DataSourceSettings
         {
             Kind = _kind.SelectedItem is DataSourceKind k ? k : DataSourceKind.None,

@@ -83,30 +83,19 @@ public class ExportWindow : Window
 
     private void Accept()
     {
+        Func<double, bool> whole = v => v >= 1 && v <= long.MaxValue && v == Math.Floor(v);
         // Both boxes are checked before returning, so each bad one is marked at once.
-        bool good = Whole(_copies, int.MaxValue, out long copies);
-        long counter = 0;
-        if (_showSerial) good &= Whole(_serial, long.MaxValue, out counter);
+        bool good = PropertyPanel.ParseNumber(_copies, v => whole(v) && v <= int.MaxValue, out var copies);
+        double counter = 0;
+        if (_showSerial) good &= PropertyPanel.ParseNumber(_serial, whole, out counter);
         if (!good) return;
 
         UseDatabase = _useDatabase.IsChecked == true;
         Copies = (int)copies;
         Prompts.Clear();
         foreach (var (name, tb) in _promptBoxes) Prompts[name] = tb.Text;
-        if (_showSerial) SerialStartOffset = counter - 1;
+        if (_showSerial) SerialStartOffset = (long)counter - 1;
         IncludeBackground = _background.IsChecked == true;
         DialogResult = true;
-    }
-
-    /// <summary>
-    /// Reads a whole number from 1 to max, trying invariant culture first and then the current
-    /// culture, like PropertyPanel's NumEditor. A refused value turns the box MistyRose.
-    /// </summary>
-    private static bool Whole(TextBox tb, long max, out long v)
-    {
-        bool ok = (long.TryParse(tb.Text, NumberStyles.Integer, CultureInfo.InvariantCulture, out v)
-            || long.TryParse(tb.Text, out v)) && v >= 1 && v <= max;
-        tb.Background = ok ? Brushes.White : Brushes.MistyRose;
-        return ok;
     }
 }

@@ -99,14 +99,15 @@ public class LabelSetupWindow : Window
 
     private void Accept()
     {
-        Func<double, bool> size = v => v > 0, gap = v => v >= 0, count = v => v >= 1 && v <= int.MaxValue && v == Math.Floor(v);
+        Func<double, bool> size = v => v > 0 && double.IsFinite(v), gap = v => v >= 0 && double.IsFinite(v),
+            count = v => v >= 1 && v <= int.MaxValue && v == Math.Floor(v);
         // The single & runs every check, so all refused boxes are marked at once. The page boxes
         // are checked even when the page fits the label, since their values are written back too.
-        bool good = Check(_width, size, out var w) & Check(_height, size, out var h)
-            & Check(_pageWidth, size, out var pw) & Check(_pageHeight, size, out var ph)
-            & Check(_marginLeft, gap, out var ml) & Check(_marginTop, gap, out var mt)
-            & Check(_gapX, gap, out var gx) & Check(_gapY, gap, out var gy)
-            & Check(_columns, count, out var cols) & Check(_rows, count, out var rows);
+        bool good = PropertyPanel.ParseNumber(_width, size, out var w) & PropertyPanel.ParseNumber(_height, size, out var h)
+            & PropertyPanel.ParseNumber(_pageWidth, size, out var pw) & PropertyPanel.ParseNumber(_pageHeight, size, out var ph)
+            & PropertyPanel.ParseNumber(_marginLeft, gap, out var ml) & PropertyPanel.ParseNumber(_marginTop, gap, out var mt)
+            & PropertyPanel.ParseNumber(_gapX, gap, out var gx) & PropertyPanel.ParseNumber(_gapY, gap, out var gy)
+            & PropertyPanel.ParseNumber(_columns, count, out var cols) & PropertyPanel.ParseNumber(_rows, count, out var rows);
         if (!good) return;
 
         _doc.LabelWidth = w;
@@ -124,18 +125,6 @@ public class LabelSetupWindow : Window
     {
         tb.Text = v.ToString(CultureInfo.InvariantCulture);
         tb.Background = Brushes.White;
-    }
-
-    /// <summary>
-    /// Parses like PropertyPanel's NumEditor, invariant culture first and then the current one,
-    /// and turns the box MistyRose when the value is refused.
-    /// </summary>
-    private static bool Check(TextBox tb, Func<double, bool> accept, out double v)
-    {
-        bool ok = (double.TryParse(tb.Text, NumberStyles.Float, CultureInfo.InvariantCulture, out v)
-            || double.TryParse(tb.Text, out v)) && double.IsFinite(v) && accept(v);
-        tb.Background = ok ? Brushes.White : Brushes.MistyRose;
-        return ok;
     }
 
     private static void Header(Panel parent, string text) =>
