@@ -46,6 +46,9 @@ public class BtwImportTests : IDisposable
         // box: the geometry marker, then height and width in mils and the float 1.0
         .. Record("Shape", 200, 300, "Root.Box"), .. new byte[8], .. Convert.FromHexString("8be69ce282d62b46963519dc91a038"),
         .. I32(400), .. I32(800), 0, 0, 128, 63, .. new byte[200],
+        // a text bound to a field written without "DB."
+        .. Record("Text", 1000, 500, "Root.Sku"), .. new byte[8], .. Str("Field:SKU"), .. new byte[8],
+        0, 0, 255, 255, 255, 255, 255, 255, 255, 255, .. new byte[16], .. I32(0), .. I32(500), .. new byte[300],
     ];
 
     string Write(bool phys)
@@ -62,7 +65,7 @@ public class BtwImportTests : IDisposable
 
     [Theory]
     [InlineData(true, 60, 30)]
-    [InlineData(false, 36.34, 17.78)]
+    [InlineData(false, 45.08, 17.78)]
     public void ImportRecoversObjectsBackgroundSizeAndNotes(bool phys, double width, double height)
     {
         var path = Write(phys);
@@ -77,9 +80,10 @@ public class BtwImportTests : IDisposable
         Assert.Equal((25.4, 12.7), (text.X, text.Y));
         var box = Assert.IsType<BoxObject>(doc.Objects[1]);
         Assert.Equal((5.08, 7.62, 20.32, 10.16), (box.X, box.Y, box.Width, box.Height));
+        Assert.Equal("SKU", Assert.IsType<TextObject>(doc.Objects[2]).Data.FieldName);
         Assert.Equal((width, height), (doc.LabelWidth, doc.LabelHeight));
         Assert.Contains("shelf.btw", doc.ImportNotes);
-        Assert.Contains("2 objects recovered", doc.ImportNotes);
+        Assert.Contains("3 objects recovered", doc.ImportNotes);
     }
 
     [Fact]

@@ -27,23 +27,23 @@ public class RecordTests
     [Theory]
     [InlineData(BindingKind.Fixed, "<v>")]
     [InlineData(BindingKind.DatabaseField, "<row 1>")]
-    [InlineData(BindingKind.Serial, "<00047>")]
+    [InlineData(BindingKind.Serial, "<00050>")]
     [InlineData(BindingKind.Prompt, "<answer>")]
     [InlineData(BindingKind.DateTime, "<2026-03-04>")]
-    [InlineData(BindingKind.Composite, "<00047 answer 04.03 row 1 | >")]
+    [InlineData(BindingKind.Composite, "<00050 answer 04.03 2026-03-04 row 1 W07 | >")]
     public void ResolveEachKindWithPrefixAndSuffix(BindingKind kind, string expected)
     {
         var b = new DataBinding
         {
             Kind = kind, Prefix = "<", Suffix = ">", Value = kind == BindingKind.Composite
-                ? "{SERIAL} {PROMPT:Lot} {DATE:dd.MM} {NAME} | {missing}" : "v",
+                ? "{SERIAL} {PROMPT:Lot} {DATE:dd.MM} {date} {NAME} {DateCode} | {missing}" : "v",
             FieldName = "Name", PromptName = "Lot", PromptDefault = "unused",
             SerialStart = 40, SerialIncrement = 2, SerialPadding = 5, DateFormat = "yyyy-MM-dd",
         };
         var ctx = new RecordContext
         {
             Index = 2, SerialBase = 3, Now = new DateTime(2026, 3, 4),
-            Fields = new Dictionary<string, string> { ["name"] = "row 1" },
+            Fields = new Dictionary<string, string> { ["name"] = "row 1", ["datecode"] = "W07" },
             Prompts = new Dictionary<string, string> { ["Lot"] = "answer" },
         };
         Assert.Equal(expected, DataResolver.Resolve(b, ctx));

@@ -31,6 +31,7 @@ public class RenderingTests
     {
         Assert.Equal(new[] { "aa bb", "cc" }, TextLayout.Arrange("aa bb cc", 5, 10, 1, true, false, Measure).Lines);
         Assert.Equal(new[] { "abcd", "efgh", "ij x" }, TextLayout.Arrange("abcdefghij x", 4, 10, 1, true, false, Measure).Lines);
+        Assert.Equal(new[] { "x", "abcd", "efgh", "ij" }, TextLayout.Arrange("x abcdefghij", 4, 10, 1, true, false, Measure).Lines);
         Assert.Equal(new[] { "aa bb cc" }, TextLayout.Arrange("aa bb cc", 5, 10, 1, false, false, Measure).Lines);
 
         var fit = TextLayout.Arrange("abcd", 10, 10, 10, false, true, Measure);

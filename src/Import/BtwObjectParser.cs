@@ -212,7 +212,7 @@ public static class BtwObjectParser
             {
                 string vv = strs[s].S;
                 if (vv.StartsWith("DB.") || vv.Contains(": DB.") || vv.StartsWith("Field:"))
-                { r.Field = vv[(vv.IndexOf("DB.", StringComparison.Ordinal) + 3)..].Trim(); break; }
+                { r.Field = (vv.Contains("DB.") ? vv[(vv.IndexOf("DB.", StringComparison.Ordinal) + 3)..] : vv[6..]).Trim(); break; }
             }
             // Content padding → font face, point size, bold.
             for (int p = t + 80; p < Math.Min(end, t + 288) && p + 76 < c.Length; p++)

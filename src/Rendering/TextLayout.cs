@@ -49,29 +49,25 @@ public static class TextLayout
             foreach (var word in block.Split(' '))
             {
                 var trial = cur.Length == 0 ? word : cur + " " + word;
-                // The first word on a line is always taken, even if too wide, so the loop always
-                // makes progress.
-                if (measure(trial, size).w <= boxW || cur.Length == 0)
+                // A word that does not fit after others starts a new line of its own.
+                if (cur.Length > 0 && measure(trial, size).w > boxW) { lines.Add(cur); cur = ""; trial = word; }
+                if (measure(trial, size).w > boxW)
                 {
-                    if (cur.Length == 0 && measure(trial, size).w > boxW)
+                    // hard break a word wider than the box
+                    var piece = "";
+                    foreach (var ch in trial)
                     {
-                        // hard break a word wider than the box
-                        var piece = "";
-                        foreach (var ch in trial)
-                        {
-                            // At least one character is kept per line, so a box narrower than one
-                            // glyph still terminates.
-                            if (measure(piece + ch, size).w > boxW && piece.Length > 0)
-                            { lines.Add(piece); piece = ""; }
-                            piece += ch;
-                        }
-                        // The last partial piece carries on as the current line so following words
-                        // can join it.
-                        cur = piece;
+                        // At least one character is kept per line, so a box narrower than one
+                        // glyph still terminates.
+                        if (measure(piece + ch, size).w > boxW && piece.Length > 0)
+                        { lines.Add(piece); piece = ""; }
+                        piece += ch;
                     }
-                    else cur = trial;
+                    // The last partial piece carries on as the current line so following words
+                    // can join it.
+                    cur = piece;
                 }
-                else { lines.Add(cur); cur = word; }
+                else cur = trial;
             }
             // Every paragraph adds at least one line, so an empty paragraph keeps its blank line.
             lines.Add(cur);

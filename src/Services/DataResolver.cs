@@ -72,8 +72,8 @@ public static partial class DataResolver
     private static string Serial(DataBinding b, RecordContext ctx)
     {
         // With SerialStart 1000, base 5, increment 1 and index 2 the result is 1007; padding 6
-        // makes it 001007.
-        long n = b.SerialStart + ctx.SerialBase + ctx.Index * b.SerialIncrement;
+        // makes it 001007. The base counts labels already printed, so it steps by the increment too.
+        long n = b.SerialStart + (ctx.SerialBase + ctx.Index) * b.SerialIncrement;
         // PadLeft never truncates, so a number longer than the padding is printed in full.
         return b.SerialPadding > 0 ? n.ToString().PadLeft(b.SerialPadding, '0') : n.ToString();
     }
@@ -93,9 +93,9 @@ public static partial class DataResolver
             var inner = m.Groups[1].Value;
             if (inner.Equals("SERIAL", StringComparison.OrdinalIgnoreCase))
                 return Serial(b, ctx);
-            // Anything starting with DATE counts, so {DATE} with no colon uses the binding's own
-            // DateFormat.
-            if (inner.StartsWith("DATE", StringComparison.OrdinalIgnoreCase))
+            // {DATE} with no colon uses the binding's own DateFormat; {DATE:format} its own format.
+            if (inner.Equals("DATE", StringComparison.OrdinalIgnoreCase)
+                || inner.StartsWith("DATE:", StringComparison.OrdinalIgnoreCase))
             {
                 var colon = inner.IndexOf(':');
                 var fmt = colon > 0 ? inner[(colon + 1)..] : b.DateFormat;
