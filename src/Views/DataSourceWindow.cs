@@ -189,11 +189,12 @@ public class DataSourceWindow : Window
         };
         if (problem != null) { Say(problem, true); return; }
 
-        _ds.Kind = s.Kind; _ds.Dsn = s.Dsn; _ds.ConnectionString = s.ConnectionString; _ds.User = s.User;
+        _ds.Kind = s.Kind; _ds.ConnectionString = s.ConnectionString; _ds.User = s.User;
         _ds.Table = s.Table; _ds.Sql = s.Sql; _ds.Filter = s.Filter; _ds.MaxRows = s.MaxRows;
         // The preview's columns are remembered for the field pickers.
         if (_preview != null) _ds.KnownFields = _preview.Columns.Cast<DataColumn>().Select(c => c.ColumnName).ToList();
-        if (s.Kind == DataSourceKind.OdbcDsn) { Config.Current.LastDsn = s.Dsn!; Config.Save(Config.Current); }
+        // The DSN box starts from the last DSN used, so it is written only for the DSN kind.
+        if (s.Kind == DataSourceKind.OdbcDsn) { _ds.Dsn = s.Dsn; Config.Current.LastDsn = s.Dsn!; Config.Save(Config.Current); }
         Password = _pwd.Password;
         PreviewTable = _preview;
         DialogResult = true;

@@ -77,11 +77,11 @@ public class MainWindow : Window
             SaveConfig();
         };
         AllowDrop = true;
-        // Only the first dropped file is opened. Unlike the menu commands, a drop does not ask
-        // about unsaved changes first.
+        // Only the first dropped file is opened. Like the menu commands, a drop asks about unsaved
+        // changes first.
         Drop += (_, e) =>
         {
-            if (e.Data.GetData(DataFormats.FileDrop) is string[] files && files.Length > 0)
+            if (e.Data.GetData(DataFormats.FileDrop) is string[] files && files.Length > 0 && ConfirmDiscard())
                 OpenFile(files[0]);
         };
     }
@@ -263,7 +263,7 @@ public class MainWindow : Window
         var grid = new MenuItem { Header = "Show _Grid", IsCheckable = true, IsChecked = true };
         grid.Click += (_, _) => { _canvas.ShowGrid = grid.IsChecked; _canvas.InvalidateVisual(); };
         view.Items.Add(grid);
-        var snap = new MenuItem { Header = "_Snap to Grid", IsCheckable = true, IsChecked = _canvas.SnapToGrid };
+        var snap = new MenuItem { Header = "_Snap to Grid", IsCheckable = true, IsChecked = Config.Current.SnapToGrid };
         snap.Click += (_, _) => _canvas.SnapToGrid = snap.IsChecked;
         view.Items.Add(snap);
         var gridSize = new MenuItem { Header = "Grid Size" };
@@ -449,12 +449,13 @@ public class MainWindow : Window
 
     /// <summary>
     /// A .lbl file always saves. Any other extension is written as a PDF that also carries the
-    /// design, and that needs a valid trial or license. The path chosen in the dialog is kept even
-    /// if the license check then refuses.
+    /// design, and that needs a valid trial or license. The path chosen in the dialog becomes the
+    /// label's path only once the file is written.
     /// </summary>
     private void Save(bool saveAs)
     {
-        if (_path == null || saveAs)
+        var path = _path;
+        if (path == null || saveAs)
         {
             var dlg = new SaveFileDialog
             {
@@ -467,9 +468,9 @@ public class MainWindow : Window
                     Config.Current.LastLabelFolder, AppPaths.LabelsDir),
             };
             if (dlg.ShowDialog(this) != true) return;
-            _path = dlg.FileName;
+            path = dlg.FileName;
         }
-        bool lbl = _path.EndsWith(".lbl", StringComparison.OrdinalIgnoreCase);
+        bool lbl = path.EndsWith(".lbl", StringComparison.OrdinalIgnoreCase);
         if (!lbl && !EnsureCanExport())
         {
             // License removed after the label was created: never silently lose
@@ -482,10 +483,11 @@ public class MainWindow : Window
         try
         {
             if (lbl)
-                _canvas.Document.Save(_path);
+                _canvas.Document.Save(path);
             else
                 PdfExporter.SaveDocument(_canvas.Document,
-                    _canvas.Preview ?? PdfExporter.PlaceholderContext(_canvas.Document), _path);
+                    _canvas.Preview ?? PdfExporter.PlaceholderContext(_canvas.Document), path);
+            _path = path;
             _dirty = false;
             UpdateTitle();
             Config.Current.LastLabelFolder = Path.GetDirectoryName(_path) ?? "";
@@ -666,7 +668,8 @@ public class MainWindow : Window
         if (dlg.ShowDialog() == true)
         {
             _dbPassword = dlg.Password;
-            if (System.Text.Json.JsonSerializer.Serialize(ds) != before) MarkDirty();
+            // Changed settings drop the rows loaded from the old ones.
+            if (System.Text.Json.JsonSerializer.Serialize(ds) != before) { MarkDirty(); _dataRows = null; }
             // A preview table from the dialog is used as the loaded data only while a data source
             // is set. Switching to none drops any loaded rows.
             if (dlg.PreviewTable != null && ds.Kind != DataSourceKind.None)
@@ -720,10 +723,8 @@ public class MainWindow : Window
         if (_dataRows == null || _dataRows.Rows.Count == 0)
         {
             LoadData(true);
-            if (_dataRows == null) return;
+            if (_dataRows == null || _dataRows.Rows.Count == 0) return;
         }
-        // If the table is loaded but empty, Count - 1 is -1, which is below the minimum of 0, so
-        // Math.Clamp throws.
         _previewRow = Math.Clamp(_previewRow + delta, 0, _dataRows!.Rows.Count - 1);
         UpdatePreviewContext();
     }
@@ -842,8 +843,8 @@ public class MainWindow : Window
     }
 
     /// <summary>
-    /// Each paste clones again and offsets by 2 mm, so repeated pastes do not stack exactly on top
-    /// of each other. The pasted objects become the new selection.
+    /// Each paste moves the clipboard's copies on by 2 mm and clones them again, so repeated pastes
+    /// do not stack exactly on top of each other. The pasted objects become the new selection.
     /// </summary>
     private void Paste()
     {
@@ -852,9 +853,9 @@ public class MainWindow : Window
         _canvas.Selection.Clear();
         foreach (var src in _clipboard)
         {
+            src.X += 2;
+            src.Y += 2;
             var c = src.CloneObject();
-            c.X += 2;
-            c.Y += 2;
             // The name is blanked before UniqueName runs, so the result does not start from the
             // copied name.
             c.Name = "";
