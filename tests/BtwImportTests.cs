@@ -13,7 +13,7 @@ public class BtwImportTests : IDisposable
     readonly string _dir = Directory.CreateTempSubdirectory("blm").FullName;
     public void Dispose() => Directory.Delete(_dir, true);
 
-    static readonly byte[] Magic = Encoding.ASCII.GetBytes("\r\nBar Tender Format File\r\n");
+    static readonly byte[] Magic = Convert.FromHexString("0D0A4261722054656E64657220466F726D61742046696C650D0A");
 
     static byte[] I32(int v) => BitConverter.GetBytes(v);
     static byte[] Str(string s) => [255, 254, 255, (byte)s.Length, .. Encoding.Unicode.GetBytes(s)];

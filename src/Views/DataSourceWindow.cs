@@ -74,21 +74,10 @@ public class DataSourceWindow : Window
         PropertyPanel.Row(form, "Filter (WHERE)", _filter);
         PropertyPanel.Row(form, "Max rows", _maxRows);
 
-        Button B(string text, Action a)
-        {
-            var b = new Button { Content = text, Padding = new Thickness(8, 2, 8, 2), Margin = new Thickness(4), MinWidth = 80 };
-            b.Click += (_, _) => a();
-            return b;
-        }
-        var ok = B("OK", Ok);
-        var cancel = B("Cancel", () => { });
-        ok.IsDefault = true;
-        cancel.IsCancel = true;
-        var buttons = new StackPanel
-        {
-            Orientation = Orientation.Horizontal, HorizontalAlignment = HorizontalAlignment.Right, Margin = new Thickness(0, 6, 0, 0),
-            Children = { B("Test and preview", Test), ok, cancel },
-        };
+        var test = new Button { Content = "Test and preview", Padding = new Thickness(8, 2, 8, 2), Margin = new Thickness(4) };
+        test.Click += (_, _) => Test();
+        var buttons = PropertyPanel.Buttons("OK", Ok);
+        buttons.Children.Insert(0, test);
         DockPanel.SetDock(buttons, Dock.Bottom);
         DockPanel.SetDock(_msg, Dock.Top);
         // The preview grid, added last, fills what the form, buttons and message leave.

@@ -49,7 +49,7 @@ public class ExportWindow : Window
 
         var prompts = DataResolver.CollectPrompts(doc);
         if (prompts.Count > 0)
-            panel.Children.Add(new TextBlock { Text = "Prompts", FontWeight = FontWeights.Bold, Margin = new Thickness(6, 10, 6, 4) });
+            PropertyPanel.Header(panel, "Prompts");
         foreach (var (name, def) in prompts)
         {
             var tb = new TextBox { Text = def };
@@ -71,13 +71,7 @@ public class ExportWindow : Window
         _background.IsChecked = doc.ShowBackgroundInOutput;
         if (doc.BackgroundImageBase64 != null) panel.Children.Add(_background);
 
-        var ok = new Button { Content = "Export", Width = 80, Margin = new Thickness(4), IsDefault = true };
-        var cancel = new Button { Content = "Cancel", Width = 80, Margin = new Thickness(4), IsCancel = true };
-        ok.Click += (_, _) => Accept();
-        var buttons = new StackPanel { Orientation = Orientation.Horizontal, HorizontalAlignment = HorizontalAlignment.Right, Margin = new Thickness(0, 10, 0, 0) };
-        buttons.Children.Add(ok);
-        buttons.Children.Add(cancel);
-        panel.Children.Add(buttons);
+        panel.Children.Add(PropertyPanel.Buttons("Export", Accept));
         Content = panel;
     }
 

@@ -53,11 +53,11 @@ public class LabelSetupWindow : Window
         };
         PropertyPanel.Row(panel, "Preset", presets);
 
-        Header(panel, "Label");
+        PropertyPanel.Header(panel, "Label");
         PropertyPanel.Row(panel, "Width (mm)", _width);
         PropertyPanel.Row(panel, "Height (mm)", _height);
 
-        Header(panel, "Page");
+        PropertyPanel.Header(panel, "Page");
         panel.Children.Add(_fit);
         // The page boxes only matter when several labels share a page.
         var page = new StackPanel();
@@ -69,13 +69,7 @@ public class LabelSetupWindow : Window
         _fit.Checked += (_, _) => page.IsEnabled = false;
         _fit.Unchecked += (_, _) => page.IsEnabled = true;
 
-        var ok = new Button { Content = "OK", Width = 80, Margin = new Thickness(4), IsDefault = true };
-        var cancel = new Button { Content = "Cancel", Width = 80, Margin = new Thickness(4), IsCancel = true };
-        ok.Click += (_, _) => Accept();
-        var buttons = new StackPanel { Orientation = Orientation.Horizontal, HorizontalAlignment = HorizontalAlignment.Right, Margin = new Thickness(0, 10, 0, 0) };
-        buttons.Children.Add(ok);
-        buttons.Children.Add(cancel);
-        panel.Children.Add(buttons);
+        panel.Children.Add(PropertyPanel.Buttons("OK", Accept));
         Content = panel;
 
         // Checking the box in Fill disables the page boxes through the handlers above.
@@ -126,7 +120,4 @@ public class LabelSetupWindow : Window
         tb.Text = v.ToString(CultureInfo.InvariantCulture);
         tb.Background = Brushes.White;
     }
-
-    private static void Header(Panel parent, string text) =>
-        parent.Children.Add(new TextBlock { Text = text, FontWeight = FontWeights.Bold, Margin = new Thickness(6, 10, 6, 4) });
 }

@@ -668,16 +668,16 @@ public class MainWindow : Window
         if (dlg.ShowDialog() == true)
         {
             _dbPassword = dlg.Password;
-            // Changed settings drop the rows loaded from the old ones.
+            // Changed settings drop the rows loaded from the old ones, so switching to none drops
+            // any loaded rows.
             if (System.Text.Json.JsonSerializer.Serialize(ds) != before) { MarkDirty(); _dataRows = null; }
             // A preview table from the dialog is used as the loaded data only while a data source
-            // is set. Switching to none drops any loaded rows.
+            // is set.
             if (dlg.PreviewTable != null && ds.Kind != DataSourceKind.None)
             {
                 _dataRows = dlg.PreviewTable;
                 _previewRow = 0;
             }
-            if (ds.Kind == DataSourceKind.None) _dataRows = null;
             UpdatePreviewContext();
             // The property panel is re-targeted so field name lists reflect the new columns.
             if (_canvas.Selection.Count == 1) _props.SetTarget(_canvas.Selection[0]);
