@@ -49,6 +49,11 @@ public class BtwImportTests : IDisposable
         // a text bound to a field written without "DB."
         .. Record("Text", 1000, 500, "Root.Sku"), .. new byte[8], .. Str("Field:SKU"), .. new byte[8],
         0, 0, 255, 255, 255, 255, 255, 255, 255, 255, .. new byte[16], .. I32(0), .. I32(500), .. new byte[300],
+        // a class-named record, then a barcode of that class written with its tag (0x8000 | index 7):
+        // value, extent marker, width and height in mils; the file ends 4 bytes after one more marker
+        .. Record("Code39", 200, 300, "Root.Code"), 7, 128, .. I32(200), .. I32(300), .. new byte[12], .. Str("Root.Code"),
+        .. Str("12345"), 0, 0, 255, 255, 255, 255, 255, 255, 255, 255, .. I32(800), 0, 0, .. I32(200), .. new byte[4],
+        0, 0, 255, 255, 255, 255, 255, 255, 255, 255, .. new byte[4],
     ];
 
     string Write(bool phys)
@@ -81,9 +86,10 @@ public class BtwImportTests : IDisposable
         var box = Assert.IsType<BoxObject>(doc.Objects[1]);
         Assert.Equal((5.08, 7.62, 20.32, 10.16), (box.X, box.Y, box.Width, box.Height));
         Assert.Equal("SKU", Assert.IsType<TextObject>(doc.Objects[2]).Data.FieldName);
+        Assert.Equal(BarcodeSymbology.Code39, Assert.IsType<BarcodeObject>(doc.Objects[3]).Symbology);
         Assert.Equal((width, height), (doc.LabelWidth, doc.LabelHeight));
         Assert.Contains("shelf.btw", doc.ImportNotes);
-        Assert.Contains("3 objects recovered", doc.ImportNotes);
+        Assert.Contains("4 objects recovered", doc.ImportNotes);
     }
 
     [Fact]

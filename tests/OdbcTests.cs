@@ -58,6 +58,7 @@ public class OdbcTests : IDisposable
     [InlineData(DataSourceKind.OdbcDsn, "Labels", null, "", "", "DSN=Labels;")]
     [InlineData(DataSourceKind.OdbcConnectionString, null, "Driver=X;Database=y", "me", "pw", "Driver=X;Database=y;UID=me;PWD=pw;")]
     [InlineData(DataSourceKind.OdbcConnectionString, null, "Driver=X;", "", "pw", "Driver=X;PWD=pw;")]
+    [InlineData(DataSourceKind.OdbcDsn, "Labels", null, "me;x", "p}w;", "DSN=Labels;UID={me;x};PWD={p}}w;};")]
     public void ConnectionStringsGainSeparatorUserAndPassword(DataSourceKind kind, string? dsn, string? cs, string user, string pw, string expected) =>
         Assert.Equal(expected, OdbcService.BuildConnectionString(new DataSourceSettings { Kind = kind, Dsn = dsn, ConnectionString = cs, User = user }, pw));
 }

@@ -76,7 +76,7 @@ public static class BtwObjectParser
     public static List<Rec> FindRecords(byte[] c)
     {
         var recs = new List<Rec>();
-        int i = 0;
+        int i = 0, mapCount = 1;
         while (i < c.Length - 40)
         {
             string? cls = null; int tag = -1, np;
@@ -117,6 +117,11 @@ public static class BtwObjectParser
                     if (val is not null) { r.Name = val.Value.Text; r.NamePos = val.Value.End; }
                     break;
                 }
+            // Object map: a new class takes the next index and its object the one after, and a
+            // record of a known class (tag 0x8000 | class index) takes one. A class-named record
+            // carries the tag that later records of its class are written with.
+            if (cls is not null) { r.Tag = 0x8000 | mapCount; mapCount += 2; }
+            else if (tag >= 0x8000) mapCount++;
             recs.Add(r);
             // Resumes after the fixed 20-byte header rather than after the name, so a record
             // nested in the name area is still visited.
@@ -199,7 +204,7 @@ public static class BtwObjectParser
             t = Find(c, Sig2, t + 1, end);
             if (t < 0) break;
             zero = true;
-            for (int k = 10; k < 22; k++) if (c[t + k] != 0) { zero = false; break; }
+            for (int k = 10; k < 22; k++) if (t + k >= c.Length || c[t + k] != 0) { zero = false; break; }
         } while (!zero || I32(c, t + 26) != 0 || I32(c, t + 30) != 500);
         // t is -1 when the search failed, so t > 0 means a matching text block was found.
         if (t > 0)

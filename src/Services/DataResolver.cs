@@ -149,7 +149,8 @@ public static partial class DataResolver
 
     public static bool UsesDatabase(LabelDocument doc) =>
         doc.Objects.Any(o => (o is TextObject t && (t.Data.Kind == BindingKind.DatabaseField || t.Data.Kind == BindingKind.Composite))
-            || (o is BarcodeObject b && (b.Data.Kind == BindingKind.DatabaseField || b.Data.Kind == BindingKind.Composite)));
+            || (o is BarcodeObject b && (b.Data.Kind == BindingKind.DatabaseField || b.Data.Kind == BindingKind.Composite))
+            || (o is ImageObject im && im.PathData is { Kind: BindingKind.DatabaseField or BindingKind.Composite }));
 
     /// <summary>Build the per-copy contexts from a DataTable (one record each) or, if null, N copies.</summary>
     public static List<RecordContext> BuildRecords(LabelDocument doc, DataTable? rows, int copies,

@@ -1,8 +1,10 @@
 using System;
 using System.Collections.Generic;
 using System.Data;
+using System.Data.Common;
 using System.Data.Odbc;
 using System.Linq;
+using System.Text;
 using BarcodeLabelMaker.Models;
 using Microsoft.Win32;
 
@@ -79,9 +81,11 @@ public static class OdbcService
         // The separator is guaranteed before appending, so UID does not run into the user's last
         // value.
         if (!cs.EndsWith(";")) cs += ";";
-        if (!string.IsNullOrEmpty(s.User)) cs += "UID=" + s.User + ";";
-        if (!string.IsNullOrEmpty(password)) cs += "PWD=" + password + ";";
-        return cs;
+        // UID and PWD follow ODBC's quoting rules, so a ';' or brace stays inside the value.
+        var sb = new StringBuilder(cs);
+        if (!string.IsNullOrEmpty(s.User)) { DbConnectionStringBuilder.AppendKeyValuePair(sb, "UID", s.User, true); sb.Append(';'); }
+        if (!string.IsNullOrEmpty(password)) { DbConnectionStringBuilder.AppendKeyValuePair(sb, "PWD", password, true); sb.Append(';'); }
+        return sb.ToString();
     }
 
     /// <summary>Open a connection described by the settings, using the given password.</summary>
