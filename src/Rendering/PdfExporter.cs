@@ -65,7 +65,7 @@ public static class PdfExporter
                 // Page sizes are in points while labels are laid out in millimetres, so one scale
                 // of 72/25.4 lets every later coordinate be given in mm; for example, 25.4 mm
                 // becomes 72 pt.
-                gfx.ScaleTransform(2.834645669291339, 2.834645669291339);
+                gfx.ScaleTransform(LabelRenderer.PtPerMm, LabelRenderer.PtPerMm);
 
                 for (int i = 0; i < perSheet && first + i < records.Count; i++)
                 {
@@ -181,10 +181,10 @@ public static class PdfExporter
             Index = 0,
             Fields = doc.Data.KnownFields.ToDictionary(f => f, f => "[" + f + "]",
                          StringComparer.OrdinalIgnoreCase),
-            Prompts = BarcodeLabelMaker.Services.DataResolver.CollectPrompts(doc)
+            Prompts = DataResolver.CollectPrompts(doc)
                          .ToDictionary(p => p.Name, p =>
                              p.Default.Length > 0 ? p.Default : "[" + p.Name + "]"),
-            SerialBase = BarcodeLabelMaker.Services.Config.Current.SerialCounter - 1,
+            SerialBase = Config.Current.SerialCounter - 1,
         };
     }
 
@@ -278,9 +278,9 @@ public static class PdfExporter
             {
                 // The caller passes points while the graphics are scaled to mm, so the size is
                 // converted. For example, 12 pt becomes about 4.23.
-                return new XFont(family, sizePt / 2.834645669291339, style);
+                return new XFont(family, sizePt / LabelRenderer.PtPerMm, style);
             }
-            catch { return new XFont("Arial", sizePt / 2.834645669291339, style); }
+            catch { return new XFont("Arial", sizePt / LabelRenderer.PtPerMm, style); }
         }
 
         public void Text(double x, double y, double w, double h, string text,
@@ -339,8 +339,8 @@ public static class PdfExporter
                 if (keepAspect && xi.PixelWidth > 0 && xi.PixelHeight > 0)
                 {
                     // uniform scale, centered horizontally and vertically in the slot
-                    double scale = Math.Min((double)w / xi.PixelWidth,
-                                            (double)h / xi.PixelHeight);
+                    double scale = Math.Min(w / xi.PixelWidth,
+                                            h / xi.PixelHeight);
                     dw = xi.PixelWidth * scale; dh = xi.PixelHeight * scale;
                     ox += (w - dw) / 2.0; oy += (h - dh) / 2.0;
                 }

@@ -107,7 +107,7 @@ public sealed class WpfSurface : IDrawSurface
         // 1 pt = 1/72 inch = 1/2.834645669 mm.
         var ft = new FormattedText(s.Length == 0 ? " " : s,
             System.Globalization.CultureInfo.CurrentCulture,
-            FlowDirection.LeftToRight, tf, sizePt / 2.834645669291339,
+            FlowDirection.LeftToRight, tf, sizePt / LabelRenderer.PtPerMm,
             BrushOf(color), _pixelsPerMm);
         if (underline) ft.SetTextDecorations(TextDecorations.Underline);
         return ft;

@@ -456,7 +456,7 @@ public class DesignCanvas : FrameworkElement
     static Size DefaultSize(LabelObject o) => o switch
     {
         TextObject => new Size(30, 6),
-        BarcodeObject b => BarcodeLabelMaker.Rendering.BarcodeRenderer.Is2D(b.Symbology) ? new Size(15, 15) : new Size(40, 15),
+        BarcodeObject b => BarcodeRenderer.Is2D(b.Symbology) ? new Size(15, 15) : new Size(40, 15),
         LineObject => new Size(30, 0.5),
         BoxObject => new Size(30, 20),
         ImageObject => new Size(20, 20),
