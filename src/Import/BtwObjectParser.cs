@@ -256,8 +256,8 @@ public static class BtwObjectParser
             if (width > 50 && width < 20000 && height > 20 && height < 20000)
             {
                 r.Type = "barcode1d"; r.W = width; r.H = height;
-                var str2 = Strings(c, r.NamePos, p2).Where(s => IsValueString(s.S)).ToList();
-                r.Value = str2.Count > 0 ? str2[^1].S : "";
+                var strs = Strings(c, r.NamePos, p2).Where(s => IsValueString(s.S)).ToList();
+                r.Value = strs.Count > 0 ? strs[^1].S : "";
                 return;
             }
         } while (true);
@@ -276,10 +276,10 @@ public static class BtwObjectParser
                 { r.Size = v1; break; }
             }
             // Strings of two characters or fewer are ignored for 2D values.
-            var str2 = Strings(c, r.NamePos, until).Where(s => IsValueString(s.S) && s.S.Length > 2).ToList();
+            var strs = Strings(c, r.NamePos, until).Where(s => IsValueString(s.S) && s.S.Length > 2).ToList();
             if (Environment.GetEnvironmentVariable("BLM_DEBUG") == "1")
                 Services.AppPaths.Log($"2D strings [{r.NamePos:x}..{until:x}]: " + string.Join(" | ", Strings(c, r.NamePos, until).Select(s => $"0x{s.Pos:x}:{s.S.Length}:{(s.S.Length > 12 ? s.S[..12] : s.S)}")));
-            r.Value = str2.Count > 0 ? str2[^1].S : "";
+            r.Value = strs.Count > 0 ? strs[^1].S : "";
         }
     }
 
@@ -409,7 +409,7 @@ public static class BtwObjectParser
                 case "barcode1d":
                 {
                     var p = Place(r, Mm(r.W), Mm(r.H), 0);
-                    var sym = BtwImporter.MapSymbologyName(r.Cls ?? tagClassName(recs, r.Tag) ?? "");
+                    var sym = BtwImporter.MapSymbologyName(r.Cls ?? TagClassName(recs, r.Tag) ?? "");
                     var bo = new BarcodeObject
                     {
                         X = p.X, Y = p.Y, Width = p.W, Height = Math.Round(p.H + 3.2, 2),
@@ -422,7 +422,7 @@ public static class BtwObjectParser
                     // A missing cell size falls back to 12.7 mm (500 mils).
                     double cell = r.Size > 0 ? Mm(r.Size) : 12.7;
                     var p = Place(r, cell, cell, 0);
-                    var sym = BtwImporter.MapSymbologyName(r.Cls ?? tagClassName(recs, r.Tag) ?? "qr");
+                    var sym = BtwImporter.MapSymbologyName(r.Cls ?? TagClassName(recs, r.Tag) ?? "qr");
                     if (!BarcodeRenderer.Is2D(sym)) sym = BarcodeSymbology.QRCode;
                     var bo = new BarcodeObject { X = p.X, Y = p.Y, Width = p.W, Height = p.H, Symbology = sym, QuietZoneMm = 0, ShowText = false };
                     SetBarcodeData(bo, r.Value, sym); o = bo; break;
@@ -436,7 +436,7 @@ public static class BtwObjectParser
         return added;
     }
 
-    private static string? tagClassName(List<Rec> recs, int tag) => recs.FirstOrDefault(x => x.Tag == tag && x.Cls is not null)?.Cls;
+    private static string? TagClassName(List<Rec> recs, int tag) => recs.FirstOrDefault(x => x.Tag == tag && x.Cls is not null)?.Cls;
 
     /// <summary>Put the value into the barcode object, or make it a prompt when the symbology cannot encode it.</summary>
     private static void SetBarcodeData(BarcodeObject b, string value, BarcodeSymbology sym)

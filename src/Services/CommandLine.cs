@@ -117,13 +117,13 @@ public static class CommandLine
                     Report($"Selftest OK: {loaded.Objects.Count} objects round-tripped, {testPages} pages, PDF {pdfInfo.Length} bytes at {pdf}; PDF label reopened identical ({new FileInfo(viaPdf).Length} bytes)");
                     return 0;
                 case "--png":
-                    // --png <in> <out.png> [dpi]
+                    // --png <in> <out.png> [pixels per mm]
                     var src = args[1].EndsWith(".btw", StringComparison.OrdinalIgnoreCase)
                         ? BtwImporter.Import(args[1])
                         : LabelDocument.Load(args[1]);
-                    // dpi here is pixels per millimetre despite the name, since label sizes are in
-                    // mm; the default 8 turns a 100 x 50 mm label into 800 x 400 pixels.
-                    double dpi = args.Length > 3 && double.TryParse(args[3], out var d) ? d : 8;
+                    // Label sizes are in mm, so the scale is pixels per millimetre; the default 8
+                    // turns a 100 x 50 mm label into 800 x 400 pixels.
+                    double pixelsPerMm = args.Length > 3 && double.TryParse(args[3], out var d) ? d : 8;
                     // Every known field and prompt is shown as its own name in brackets, so the
                     // image shows the layout without real data.
                     var ctx = new RecordContext
@@ -138,15 +138,15 @@ public static class CommandLine
                         // The white background is drawn before the scale so its rectangle is
                         // already in pixels; everything after the push is in millimetres.
                         dc.DrawRectangle(System.Windows.Media.Brushes.White, null,
-                            new System.Windows.Rect(0, 0, src.LabelWidth * dpi, src.LabelHeight * dpi));
-                        dc.PushTransform(new System.Windows.Media.ScaleTransform(dpi, dpi));
-                        LabelRenderer.Draw(src, ctx, new WpfSurface(dc, dpi), true);
+                            new System.Windows.Rect(0, 0, src.LabelWidth * pixelsPerMm, src.LabelHeight * pixelsPerMm));
+                        dc.PushTransform(new System.Windows.Media.ScaleTransform(pixelsPerMm, pixelsPerMm));
+                        LabelRenderer.Draw(src, ctx, new WpfSurface(dc, pixelsPerMm), true);
                         dc.Pop();
                     }
                     // Ceiling keeps fractional sizes from clipping the last row or column; at 96
                     // DPI one device-independent unit is one pixel.
                     var bmp = new System.Windows.Media.Imaging.RenderTargetBitmap(
-                        (int)Math.Ceiling(src.LabelWidth * dpi), (int)Math.Ceiling(src.LabelHeight * dpi),
+                        (int)Math.Ceiling(src.LabelWidth * pixelsPerMm), (int)Math.Ceiling(src.LabelHeight * pixelsPerMm),
                         96, 96, System.Windows.Media.PixelFormats.Pbgra32);
                     bmp.Render(visual);
                     var enc = new PngBitmapEncoder();

@@ -251,8 +251,8 @@ public class DesignCanvas : FrameworkElement
             return;
         }
 
-        double dmm = (p.X - _dragStartPx.X) / Zoom;
-        double ddmm = (p.Y - _dragStartPx.Y) / Zoom;
+        double dxMm = (p.X - _dragStartPx.X) / Zoom;
+        double dyMm = (p.Y - _dragStartPx.Y) / Zoom;
 
         switch (_drag)
         {
@@ -262,8 +262,8 @@ public class DesignCanvas : FrameworkElement
                 foreach (var (o, s) in _startRects)
                 {
                     if (o.Locked) continue;
-                    o.X = Snap(s.X + dmm);
-                    o.Y = Snap(s.Y + ddmm);
+                    o.X = Snap(s.X + dxMm);
+                    o.Y = Snap(s.Y + dyMm);
                 }
                 break;
 
@@ -277,10 +277,10 @@ public class DesignCanvas : FrameworkElement
                     // Handle indices follow Handles(): 0 1 2 on the top row, 3 and 4 at the middle
                     // left and right, then 5 6 7 on the bottom row. Each edge moves only for the
                     // handles on that side.
-                    if (_handle is 0 or 3 or 5) l = Snap(s.Left + dmm);
-                    if (_handle is 2 or 4 or 7) rgt = Snap(s.Right + dmm);
-                    if (_handle is 0 or 1 or 2) t = Snap(s.Top + ddmm);
-                    if (_handle is 5 or 6 or 7) bot = Snap(s.Bottom + ddmm);
+                    if (_handle is 0 or 3 or 5) l = Snap(s.Left + dxMm);
+                    if (_handle is 2 or 4 or 7) rgt = Snap(s.Right + dxMm);
+                    if (_handle is 0 or 1 or 2) t = Snap(s.Top + dyMm);
+                    if (_handle is 5 or 6 or 7) bot = Snap(s.Bottom + dyMm);
                     // Keep at least 0.5 mm in each axis. When the dragged edge crosses the fixed
                     // one, the moving edge is clamped, so the opposite edge never shifts. For
                     // example, dragging the left handle past a right edge at 10 leaves left at
